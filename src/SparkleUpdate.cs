@@ -488,9 +488,9 @@ namespace Updater
                         }
                         if (args[i].StartsWith("--YYGMParams"))
                         {
-                            // Only the text after the first '=' is kept. A value that contains '='
-                            // is cut off at the next '=', and an argument with no '=' throws.
-                            var commandParts = args[i].Split(new char[]{'='});
+                            // Everything after the first '=' is kept, '=' in the value included. An
+                            // argument with no '=' throws.
+                            var commandParts = args[i].Split(new char[]{'='}, 2);
                             commandLine += string.Format("--YYGMParams={0}", QuoteArgument(commandParts[1].Substring(0, commandParts[1].Length)));
                             Trace.Write("found {0}", commandLine);
                         }
@@ -528,8 +528,8 @@ namespace Updater
                     {
                         if (a.StartsWith("--YYOriginalFilename"))
                         {
-                            var opts = a.Split(new char[] { '=' });
-                            // As above, only the text between the first and second '=' is kept.
+                            var opts = a.Split(new char[] { '=' }, 2);
+                            // As above, everything after the first '=' is kept.
                             ms_originalFilename = opts[1].Substring(0, opts[1].Length);
                             Trace.Write("found --YYOriginalFilename={0}",ms_originalFilename);
                         }

@@ -1,0 +1,40 @@
+using System;
+using System.Windows.Forms;
+
+namespace Updater
+{
+    /// <summary>
+    /// The progress window of a download or an upgrade.
+    /// </summary>
+    public partial class Downloading : Form
+    {
+        public Downloading(string _text)
+        {
+            InitializeComponent();
+            label1.Text = _text;
+        }
+
+        public void UpdateSubLabel(string _text)
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<string>(UpdateSubLabel), _text);
+                return;
+            }
+            label2.Text = _text;
+            // the extraction loops don't pump messages, so paint now
+            label2.Refresh();
+        }
+
+        public void UpdateForm(int _percentage)
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<int>(UpdateForm), _percentage);
+                return;
+            }
+            progressBar1.Value = Math.Max(0, Math.Min(100, _percentage));
+            progressBar1.Refresh();
+        }
+    }
+}
