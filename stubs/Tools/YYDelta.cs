@@ -10,8 +10,9 @@
 //             1 = ADD:  int32 length, then that many literal bytes
 //
 // The new file is the instructions' bytes in order. A file whose instructions hold no COPY
-// needs no source file.
+// needs no source file. Nothing is written unless the whole delta applies.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Tools
@@ -37,63 +38,61 @@ namespace Tools
                         return false;
                     }
                     int numFiles = delta.ReadInt32();
+                    var built = new List<KeyValuePair<string, byte[]>>();
                     for (int f = 0; f < numFiles; ++f)
                     {
                         string relPath = delta.ReadString();
                         _progress(relPath, delta.BaseStream.Position, totalLen);
                         string sourcePath = Path.Combine(_sourceDir, relPath);
-                        string destPath = Path.Combine(_destDir, relPath);
-                        Directory.CreateDirectory(Path.GetDirectoryName(destPath));
-
-                        FileStream source = null;
-                        try
+                        byte[] source = null;
+                        var dest = new MemoryStream();
+                        int numOps = delta.ReadInt32();
+                        for (int i = 0; i < numOps; ++i)
                         {
-                            using (var dest = File.Create(destPath))
+                            byte op = delta.ReadByte();
+                            if (op == 0)
                             {
-                                int numOps = delta.ReadInt32();
-                                for (int i = 0; i < numOps; ++i)
+                                long offset = delta.ReadInt64();
+                                long length = delta.ReadInt64();
+                                if (source == null)
                                 {
-                                    byte op = delta.ReadByte();
-                                    if (op == 0)
+                                    if (!File.Exists(sourcePath))
                                     {
-                                        long offset = delta.ReadInt64();
-                                        long length = delta.ReadInt64();
-                                        if (source == null)
-                                        {
-                                            if (!File.Exists(sourcePath))
-                                            {
-                                                _log(string.Format("source file {0} is missing", sourcePath));
-                                                return false;
-                                            }
-                                            source = File.OpenRead(sourcePath);
-                                        }
-                                        if (offset < 0 || length < 0 || offset + length > source.Length)
-                                        {
-                                            _log(string.Format("COPY {0},{1} lies outside {2}", offset, length, sourcePath));
-                                            return false;
-                                        }
-                                        source.Position = offset;
-                                        CopyBytes(source, dest, length);
-                                    }
-                                    else if (op == 1)
-                                    {
-                                        CopyBytes(delta.BaseStream, dest, delta.ReadInt32());
-                                    }
-                                    else
-                                    {
-                                        _log(string.Format("unknown instruction {0} for {1}", op, relPath));
+                                        _log(string.Format("source file {0} is missing", sourcePath));
                                         return false;
                                     }
+                                    source = File.ReadAllBytes(sourcePath);
                                 }
+                                if (offset < 0 || length < 0 || offset + length > source.Length)
+                                {
+                                    _log(string.Format("COPY {0},{1} lies outside {2}", offset, length, sourcePath));
+                                    return false;
+                                }
+                                dest.Write(source, (int)offset, (int)length);
                             }
-                        }
-                        finally
-                        {
-                            if (source != null)
+                            else if (op == 1)
                             {
-                                source.Dispose();
+                                int length = delta.ReadInt32();
+                                byte[] literal = delta.ReadBytes(length);
+                                if (literal.Length != length)
+                                {
+                                    throw new EndOfStreamException();
+                                }
+                                dest.Write(literal, 0, length);
+                            }
+                            else
+                            {
+                                _log(string.Format("unknown instruction {0} for {1}", op, relPath));
+                                return false;
                             }
                         }
+                        built.Add(new KeyValuePair<string, byte[]>(relPath, dest.ToArray()));
+                    }
+                    foreach (var file in built)
+                    {
+                        string destPath = Path.Combine(_destDir, file.Key);
+                        Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+                        File.WriteAllBytes(destPath, file.Value);
                     }
                     _progress(string.Empty, totalLen, totalLen);
                 }
@@ -103,21 +102,6 @@ namespace Tools
             {
                 _log(string.Format("delta {0} can't be applied: {1}", _deltaFile, e.Message));
                 return false;
-            }
-        }
-
-        static void CopyBytes(Stream _from, Stream _to, long _length)
-        {
-            var buffer = new byte[16384];
-            while (_length > 0)
-            {
-                int read = _from.Read(buffer, 0, (int)Math.Min(buffer.Length, _length));
-                if (read <= 0)
-                {
-                    throw new EndOfStreamException();
-                }
-                _to.Write(buffer, 0, read);
-                _length -= read;
             }
         }
     }
