@@ -22,8 +22,7 @@ namespace Updater
                 return;
             }
             label2.Text = _text;
-            // the extraction loops don't pump messages, so paint now
-            label2.Refresh();
+            PaintNow();
         }
 
         public void UpdateForm(int _percentage)
@@ -34,7 +33,19 @@ namespace Updater
                 return;
             }
             progressBar1.Value = Math.Max(0, Math.Min(100, _percentage));
-            progressBar1.Refresh();
+            PaintNow();
+        }
+
+        /// <summary>
+        /// The extraction loops don't pump messages, so the window and each control paint now.
+        /// </summary>
+        private void PaintNow()
+        {
+            Refresh();
+            foreach (Control c in Controls)
+            {
+                c.Refresh();
+            }
         }
     }
 }
