@@ -51,7 +51,7 @@ namespace Updater
             // The manifest sits beside the install-folder executable, where HandleUpgradeDelta
             // deletes it after a failed expand.
             string exe = SparkleUpdate.OriginalFileName ?? Application.ExecutablePath;
-            if (File.Exists(Path.Combine(Path.GetDirectoryName(exe), "manifest.yymanifest")) && _entry.DeltaSet != null)
+            if (File.Exists(Path.Combine(Path.GetDirectoryName(exe), "manifest.yymanifest")))
             {
                 // a delta starts from the version that it names
                 string running = RunningVersion.ToString();

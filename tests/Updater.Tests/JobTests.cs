@@ -109,8 +109,10 @@ namespace Updater.Tests
             }
         }
 
-        [Fact]
-        public void Job4_StagedDeltaExpandsAgainstInstalledFiles()
+        [Theory]
+        [InlineData("game.txt", true)]
+        [InlineData("missing.txt", false)]
+        public void Job4_StagedDeltaExpandsAgainstInstalledFilesOrDeletesTheManifest(string file, bool applies)
         {
             using (var home = new TempHome())
             {
@@ -118,32 +120,21 @@ namespace Updater.Tests
                 string manifest = home.Write("install/manifest.yymanifest", "");
                 home.Write(".config/Updater/game.txt", "hello old world");
                 home.Write(".local/share/Updater/install.yyreceipt", "Version 1.0.0.0\tOriginal-1.0.0.0\t.zip\n");
-                home.Write(".local/share/Updater/UpgradeZip/Original-1.0.0.0-1.1.0.0.yydelta", Feeds.Delta("game.txt", 0, 6, "new world"));
+                home.Write(".local/share/Updater/UpgradeZip/Original-1.0.0.0-1.1.0.0.yydelta", Feeds.Delta(file, 0, 6, "new world"));
                 home.Write(".local/share/Updater/UpgradeZip/install.yyreceipt", "delta\tOriginal-1.0.0.0-1.1.0.0\t.yydelta\n");
 
                 home.Run(exe, "");
 
-                Assert.Equal("hello new world", File.ReadAllText(Path.Combine(home.Config, "Updater", "game.txt")));
-                Assert.True(File.Exists(manifest));
-            }
-        }
-
-        [Fact]
-        public void Job4_FailedDeltaDeletesTheManifest()
-        {
-            using (var home = new TempHome())
-            {
-                string exe = home.Install();
-                string manifest = home.Write("install/manifest.yymanifest", "");
-                home.Write(".config/Updater/game.txt", "hello old world");
-                home.Write(".local/share/Updater/install.yyreceipt", "Version 1.0.0.0\tOriginal-1.0.0.0\t.zip\n");
-                home.Write(".local/share/Updater/UpgradeZip/Original-1.0.0.0-1.1.0.0.yydelta", Feeds.Delta("missing.txt", 0, 6, "new world"));
-                home.Write(".local/share/Updater/UpgradeZip/install.yyreceipt", "delta\tOriginal-1.0.0.0-1.1.0.0\t.yydelta\n");
-
-                home.Run(exe, "");
-
-                Assert.False(File.Exists(manifest));
-                Assert.False(File.Exists(Path.Combine(home.Config, "Updater", "missing.txt")));
+                string built = Path.Combine(home.Config, "Updater", file);
+                Assert.Equal(applies, File.Exists(manifest));
+                if (applies)
+                {
+                    Assert.Equal("hello new world", File.ReadAllText(built));
+                }
+                else
+                {
+                    Assert.False(File.Exists(built));
+                }
             }
         }
     }
