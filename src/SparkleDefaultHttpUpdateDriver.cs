@@ -215,8 +215,9 @@ namespace Updater
                                 while (numberOfBytesRead > 0)
                                 {
                                     installerStream.Write(buffer, 0, numberOfBytesRead);
+                                    // other modules download on other threads
+                                    Interlocked.Add(ref totalRead, numberOfBytesRead);
                                     numberOfBytesRead = stream.Read(buffer, 0, 16384);
-                                    totalRead += numberOfBytesRead;
 
                                     int percentage = (int)((float)(totalRead * 100) / (float)totalSize);
                                     if (percentage > 100)
@@ -417,8 +418,6 @@ namespace Updater
 
                 if (stuff != null)
                 {
-                    stuff.Position = 0;
-
                     string original = fileEntry.EnclosureUri.OriginalString;
                     string fName = string.Empty;
 
@@ -441,12 +440,15 @@ namespace Updater
                     }
                     
                     bool fTrying = false;
+                    int iRetry = 0;
 
                     while (!fTrying)
                     {
                         try
                         {
                             byte[] inbuffer = new byte[2048];
+                            // each try writes the whole file again
+                            stuff.Position = 0;
 
                             using (var outfile = File.Open(targetPath, FileMode.Create, FileAccess.ReadWrite))
                             {
@@ -464,6 +466,17 @@ namespace Updater
                         catch (Exception ex)
                         {
                             Trace.Write("Caught Exception while InstallFileEntry {1},{2} - {0}", ex.ToString(), fileEntry, stuff);
+                            iRetry++;
+                            if (iRetry >= 5)
+                            {
+                                // left out of the receipt, so nothing applies the file
+                                Trace.Write("Too many errors - bailing - {0}", targetPath);
+                                fTrying = true;
+                            }
+                            else
+                            {
+                                Thread.Sleep(1000);
+                            }
                         }
                     }
                 }

@@ -42,8 +42,13 @@ namespace Updater
             XmlElement item = n as XmlElement;
             string title = item.SelectSingleNode("title").InnerText;
             XmlNode relNotesNode = item.SelectSingleNode("sparkle:releaseNotesLink", names);
-            string rurl = relNotesNode.InnerText;
-            var releaseNotesLink = new Uri(rurl + (rurl.Contains("?") ? "&" : "?") + "__evdaren_relnotes=" + r.Next()); // stope caching
+            // the release-notes link is optional; an item without one has no ReleaseNotesUri
+            Uri releaseNotesLink = null;
+            if (relNotesNode != null)
+            {
+                string rurl = relNotesNode.InnerText;
+                releaseNotesLink = new Uri(rurl + (rurl.Contains("?") ? "&" : "?") + "__evdaren_relnotes=" + r.Next()); // stope caching
+            }
             string pubDateText = item.SelectSingleNode("pubDate").InnerText;
             DateTime pub = DateTime.Parse(pubDateText, CultureInfo.InvariantCulture);
 
@@ -73,7 +78,8 @@ namespace Updater
             {
                 XmlElement item = n as XmlElement;
 
-                switch (item.Name)
+                // comments and text between the child elements are not elements: skipped
+                switch (item?.Name)
                 {
                     case "delta":
                         {

@@ -148,7 +148,7 @@ namespace Updater
                         // feed again.
                         if (Updater.Properties.Settings.Default.UpdateChannel == 1)
                         {
-                            string question = string.Format("You have selected Stable channel but this version is on Beta Channel, would you like to swap to Beta to complete this install. If you select No then you will need to download your previous standalone installer and reinstall see {0}, download links are in headers for that version",updateFile.Entries.Count>0?updateFile.Entries[0].ReleaseNotesUri.OriginalString:"http://store.vendor.example/downloads/gm-studio/release-notes-studio.html");
+                            string question = string.Format("You have selected Stable channel but this version is on Beta Channel, would you like to swap to Beta to complete this install. If you select No then you will need to download your previous standalone installer and reinstall see {0}, download links are in headers for that version",updateFile.Entries.Count>0&&updateFile.Entries[0].ReleaseNotesUri!=null?updateFile.Entries[0].ReleaseNotesUri.OriginalString:"http://store.vendor.example/downloads/gm-studio/release-notes-studio.html");
                             Trace.Write(question);
                             DialogResult r = MessageBox.Show(question, "GameMaker: Studio", MessageBoxButtons.YesNo);
 
@@ -379,12 +379,16 @@ namespace Updater
                             string regPath = appSettings.GetValue("YYRegKey", typeof(String)) as string;
                             using (RegistryKey key = localKey.OpenSubKey(regPath))
                             {
-                                installDir = key.GetValue("Install_Dir", string.Empty) as string; 
-                                Trace.Write("Found installed directory - {0}", installDir);
-                                CopyIfNotExists(myPath, installDir);
-                                CopyIfNotExists(Path.Combine(myFile, Path.GetFileName(myPath) + ".config"), installDir);
-                                CopyIfNotExists(Path.Combine(myFile, "BouncyCastle.Crypto.dll"), installDir);
-                                CopyIfNotExists(Path.Combine(myFile, "ICSharpCode.SharpZipLib.dll"), installDir);
+                                // a user without the key has no installed directory to copy back to
+                                if (key != null)
+                                {
+                                    installDir = key.GetValue("Install_Dir", string.Empty) as string;
+                                    Trace.Write("Found installed directory - {0}", installDir);
+                                    CopyIfNotExists(myPath, installDir);
+                                    CopyIfNotExists(Path.Combine(myFile, Path.GetFileName(myPath) + ".config"), installDir);
+                                    CopyIfNotExists(Path.Combine(myFile, "BouncyCastle.Crypto.dll"), installDir);
+                                    CopyIfNotExists(Path.Combine(myFile, "ICSharpCode.SharpZipLib.dll"), installDir);
+                                }
                             }
                         }
 
@@ -501,6 +505,16 @@ namespace Updater
                         }
                     }
                     
+                    // With no upgrade pending, a cleared ApplicationData directory has no executable
+                    // to start, so ours is copied there first.
+                    if (!File.Exists(Path.Combine(appDataDir, Path.GetFileName(myPath))))
+                    {
+                        CopyIfNotExists(myPath, appDataDir);
+                        CopyIfNotExists(Path.Combine(myFile, Path.GetFileName(myPath) + ".config"), appDataDir);
+                        CopyIfNotExists(Path.Combine(myFile, "BouncyCastle.Crypto.dll"), appDataDir);
+                        CopyIfNotExists(Path.Combine(myFile, "ICSharpCode.SharpZipLib.dll"), appDataDir);
+                    }
+
                     // pass on to the user
                     ProcessStartInfo info = new ProcessStartInfo();
                     // The original path is passed on so the relaunched copy can report where it
@@ -782,15 +796,17 @@ namespace Updater
                         {
                             using (FileStream streamWriter = File.Open(tmpFile, FileMode.Create, FileAccess.ReadWrite))
                             {
-                                // Any exception while writing is only logged. The move below still
-                                // runs, so a partly written temp file can still end up at
-                                // outputPath.
+                                // Any exception while writing is logged and the entry skipped
+                                // below, so outputPath keeps what it had.
                                 ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(zipIn, streamWriter, buffer);
                             }   // ensure the file is closed 
                         }
                         catch (Exception e)
                         {
                             Trace.Write("Exception while creating file from zip {0} : {1}", outputPath, e.ToString());
+                            File.Delete(tmpFile);
+                            poll++;
+                            continue;
                         }
 
                         // Start write the output
@@ -823,8 +839,8 @@ namespace Updater
 
         /// <summary>
         /// Recursively copies _sourceDir into _destDir, overwriting files, and deletes each source
-        /// file and then the emptied source directory. Any exception stops the rest of this level
-        /// and is only logged, so a partial copy is possible.
+        /// file and then the emptied source directory. Any exception stops the copy: it is logged
+        /// and passed on, so a partial copy is not taken for a finished one.
         /// </summary>
         public static void CopyDirFromDir(string _destDir, string _sourceDir)
         {
@@ -878,13 +894,14 @@ namespace Updater
             catch (Exception e)
             {
                 Trace.Write("CopyDirFromDir {0} to {1} Exception {2}",_sourceDir,_destDir, e.ToString());
+                throw;
             }
         }
 
         /// <summary>
         /// Retries until the copy succeeds and dest exists, for example while a killed process
-        /// still holds the file. IOException is retried with no limit or delay. Other exceptions,
-        /// such as access denied, escape to the caller.
+        /// still holds the file. IOException is retried every 100 ms, 50 times at most, and then
+        /// escapes to the caller, as other exceptions such as access denied do.
         /// </summary>
         public static void CopyFile(string f, string dest)
         {
@@ -907,6 +924,11 @@ namespace Updater
                         Trace.Write("Copy File {0}->{1} :: Caught IOException : {2}", f, dest, e.ToString());
                     }
                     retryCount++;
+                    if (retryCount >= 50)
+                    {
+                        throw;
+                    }
+                    Thread.Sleep(100);
                 }
             }
 

@@ -40,18 +40,55 @@ namespace Updater.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void Job2_CheckForUpdatesStagesOnlyASignedRelease(bool changed)
+        [InlineData("nothing staged", true)]
+        [InlineData("no install key", true)]
+        [InlineData("a file became a folder", false)]
+        public void Job1_StartFromInstallFolderStartsThePerUserCopyUnlessTheUpgradeFails(string layout, bool starts)
+        {
+            using (var home = new TempHome())
+            {
+                string exe = home.Install();
+                if (layout != "nothing staged")
+                {
+                    home.Write(".local/share/Updater/UpgradeZip/Original-2.0.0.0.zip", Feeds.Zip("<ORIGINAL_ZIP_PASSWORD>",
+                        "readme.txt", "2.0", "data/", null, "data/level.txt", "level one"));
+                    home.Write(".local/share/Updater/UpgradeZip/install.yyreceipt", "Version 2.0.0.0\tOriginal-2.0.0.0\t.zip\n");
+                }
+                if (layout == "no install key")
+                {
+                    Directory.Delete(Path.Combine(home.Root, ".mono/registry/CurrentUser/software/updater"), true);
+                }
+                if (layout == "a file became a folder")
+                {
+                    home.Write(".config/Updater/data", "old data");
+                    home.Write(".local/share/Updater/install.yyreceipt", "Version 1.0.0.0\tOriginal-1.0.0.0\t.zip\n");
+                }
+
+                string output = home.Run(exe, "");
+
+                Assert.Equal(starts, output.Contains("found --YYOriginalFilename=" + exe));
+            }
+        }
+
+        [Theory]
+        [InlineData("signed")]
+        [InlineData("changed")]
+        [InlineData("unwritable")]
+        public void Job2_CheckForUpdatesStagesOnlyASignedRelease(string release)
         {
             using (var home = new TempHome())
             using (var server = new FeedServer())
             {
-                byte[] release = Feeds.Zip("<ORIGINAL_ZIP_PASSWORD>", "readme.txt", "2.0");
-                string enclosure = server.Publish("Original-2.0.0.0.zip", release);
-                if (changed)
+                byte[] zip = Feeds.Zip("<ORIGINAL_ZIP_PASSWORD>", "readme.txt", "2.0");
+                string enclosure = server.Publish("Original-2.0.0.0.zip", zip);
+                string staged = Path.Combine(home.UpgradeZip, "Original-2.0.0.0.zip");
+                if (release == "unwritable")
                 {
-                    byte[] other = (byte[])release.Clone();
+                    Directory.CreateDirectory(staged);
+                }
+                if (release == "changed")
+                {
+                    byte[] other = (byte[])zip.Clone();
                     other[other.Length / 2] ^= 1;
                     server.Files["Original-2.0.0.0.zip"] = other;
                 }
@@ -66,15 +103,14 @@ namespace Updater.Tests
                 }
 
                 Assert.False(update.Updating);
-                string staged = Path.Combine(home.UpgradeZip, "Original-2.0.0.0.zip");
-                if (changed)
+                if (release == "signed")
                 {
-                    Assert.False(File.Exists(staged));
+                    Assert.Equal(zip, File.ReadAllBytes(staged));
+                    Assert.Contains("Original-2.0.0.0\t.zip", File.ReadAllText(Path.Combine(home.UpgradeZip, "install.yyreceipt")));
                 }
                 else
                 {
-                    Assert.Equal(release, File.ReadAllBytes(staged));
-                    Assert.Contains("Original-2.0.0.0\t.zip", File.ReadAllText(Path.Combine(home.UpgradeZip, "install.yyreceipt")));
+                    Assert.False(File.Exists(staged));
                 }
             }
         }

@@ -26,11 +26,14 @@ namespace Updater.Tests
         [Fact]
         public void FeedEntriesComeNewestFirstWithTheirDeltasAndModules()
         {
-            var file = Parse(Feeds.Item("1.0.0.0", "Mon, 01 Jun 2026 00:00:00 +0000", "url=\"http://h/Original-1.0.0.0.zip\""), NewestWithDeltasAndModule);
+            // the release-notes link is optional
+            string withoutNotes = Feeds.Item("0.9.0.0", "Fri, 01 May 2026 00:00:00 +0000", "url=\"http://h/Original-0.9.0.0.zip\"")
+                .Replace("<sparkle:releaseNotesLink>http://127.0.0.1/notes.html</sparkle:releaseNotesLink>", "");
+            var file = Parse(Feeds.Item("1.0.0.0", "Mon, 01 Jun 2026 00:00:00 +0000", "url=\"http://h/Original-1.0.0.0.zip\""), withoutNotes, NewestWithDeltasAndModule);
 
             var best = new SparkleDefaultHTTPUpdateDriver().GetBestFileEntry(null, file);
 
-            Assert.Equal(new[] { "1.1.0.0", "1.0.0.0" }, file.Entries.Select(e => e.EnclosureVersion));
+            Assert.Equal(new[] { "1.1.0.0", "1.0.0.0", "0.9.0.0" }, file.Entries.Select(e => e.EnclosureVersion));
             Assert.Same(file.Entries[0], best);
             Assert.Equal(42, best.EnclosureLength);
             Assert.Equal(new[] { "0.9.0.0", "1.0.0.0" }, best.DeltaSet.Select(d => d.EnclosureVersion));
@@ -110,6 +113,9 @@ namespace Updater.Tests
                 using (var window = new Downloading("Preparing..."))
                 {
                     SparkleUpdate.HandleUpgradeZip(upgrade, window, zip, new FileInfo(zip).Length, 0);
+                    // an entry that can't be read leaves the file that is there
+                    home.Write(name, Feeds.Zip("another password", "inside.txt", "no"));
+                    Record.Exception(() => SparkleUpdate.HandleUpgradeZip(upgrade, window, zip, new FileInfo(zip).Length, 0));
                 }
 
                 Assert.Equal("yes", File.ReadAllText(Path.Combine(upgrade, "inside.txt")));

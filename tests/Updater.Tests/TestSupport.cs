@@ -93,9 +93,14 @@ namespace Updater.Tests
             using (var p = Process.Start(info))
             {
                 // the output closes once the per-user copy that it starts has ended too
-                string output = p.StandardOutput.ReadToEnd();
+                var output = p.StandardOutput.ReadToEndAsync();
+                if (!output.Wait(TimeSpan.FromMinutes(2)))
+                {
+                    p.Kill();
+                    Assert.Fail("the start did not end");
+                }
                 p.WaitForExit();
-                return output;
+                return output.Result;
             }
         }
 
