@@ -143,10 +143,8 @@ namespace Updater
                     }
                     else
                     {
-                        // A value of 1 is compared here as the Stable channel, going by the
-                        // message text. After switching to Beta and saving, the loop fetches the
-                        // feed again.
-                        if (Updater.Properties.Settings.Default.UpdateChannel == 1)
+                        // After switching to Beta and saving, the loop fetches the feed again.
+                        if (Updater.Properties.Settings.Default.UpdateChannel == (int)Tools.YYBuildUtils.eUpdateChannel.Stable)
                         {
                             string question = string.Format("You have selected Stable channel but this version is on Beta Channel, would you like to swap to Beta to complete this install. If you select No then you will need to download your previous standalone installer and reinstall see {0}, download links are in headers for that version",updateFile.Entries.Count>0&&updateFile.Entries[0].ReleaseNotesUri!=null?updateFile.Entries[0].ReleaseNotesUri.OriginalString:"http://store.vendor.example/downloads/gm-studio/release-notes-studio.html");
                             Trace.Write(question);
@@ -284,7 +282,7 @@ namespace Updater
             {
                 // check that this is running from the ApplicationData directory
                 string myPath = Application.ExecutablePath;
-                string myFile = Path.GetDirectoryName(myPath);
+                string myDir = Path.GetDirectoryName(myPath);
 
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -294,7 +292,7 @@ namespace Updater
 
                 // The comparison is case-insensitive and exact, so running from a subfolder of
                 // appDataDir also counts as "not running from" it.
-                if (String.Compare(myFile, appDataDir, true) != 0)
+                if (String.Compare(myDir, appDataDir, true) != 0)
                 {
                     Trace.Write("Not running from the ApplicationData directory");
                 
@@ -362,9 +360,9 @@ namespace Updater
 
                         // copy our executable first (ensuring latest version is in appdata)
                         CopyIfNotExists(myPath, upgradeGameDir);
-                        CopyIfNotExists(Path.Combine(myFile, Path.GetFileName(myPath) + ".config"), upgradeGameDir);
-                        CopyIfNotExists(Path.Combine(myFile, "BouncyCastle.Crypto.dll"), upgradeGameDir);
-                        CopyIfNotExists(Path.Combine(myFile, "ICSharpCode.SharpZipLib.dll"), upgradeGameDir);
+                        CopyIfNotExists(Path.Combine(myDir, Path.GetFileName(myPath) + ".config"), upgradeGameDir);
+                        CopyIfNotExists(Path.Combine(myDir, "BouncyCastle.Crypto.dll"), upgradeGameDir);
+                        CopyIfNotExists(Path.Combine(myDir, "ICSharpCode.SharpZipLib.dll"), upgradeGameDir);
 
                         Trace.Write("***** Checking to see if we should copy executable back to the installed directory *****");
                         // Find the installed directory from the registry and copy the executable back there if necessary
@@ -385,9 +383,9 @@ namespace Updater
                                     installDir = key.GetValue("Install_Dir", string.Empty) as string;
                                     Trace.Write("Found installed directory - {0}", installDir);
                                     CopyIfNotExists(myPath, installDir);
-                                    CopyIfNotExists(Path.Combine(myFile, Path.GetFileName(myPath) + ".config"), installDir);
-                                    CopyIfNotExists(Path.Combine(myFile, "BouncyCastle.Crypto.dll"), installDir);
-                                    CopyIfNotExists(Path.Combine(myFile, "ICSharpCode.SharpZipLib.dll"), installDir);
+                                    CopyIfNotExists(Path.Combine(myDir, Path.GetFileName(myPath) + ".config"), installDir);
+                                    CopyIfNotExists(Path.Combine(myDir, "BouncyCastle.Crypto.dll"), installDir);
+                                    CopyIfNotExists(Path.Combine(myDir, "ICSharpCode.SharpZipLib.dll"), installDir);
                                 }
                             }
                         }
@@ -495,7 +493,7 @@ namespace Updater
                             // Everything after the first '=' is kept, '=' in the value included. An
                             // argument with no '=' throws.
                             var commandParts = args[i].Split(new char[]{'='}, 2);
-                            commandLine += string.Format("--YYGMParams={0}", QuoteArgument(commandParts[1].Substring(0, commandParts[1].Length)));
+                            commandLine += string.Format("--YYGMParams={0}", QuoteArgument(commandParts[1]));
                             Trace.Write("found {0}", commandLine);
                         }
                         else
@@ -510,9 +508,9 @@ namespace Updater
                     if (!File.Exists(Path.Combine(appDataDir, Path.GetFileName(myPath))))
                     {
                         CopyIfNotExists(myPath, appDataDir);
-                        CopyIfNotExists(Path.Combine(myFile, Path.GetFileName(myPath) + ".config"), appDataDir);
-                        CopyIfNotExists(Path.Combine(myFile, "BouncyCastle.Crypto.dll"), appDataDir);
-                        CopyIfNotExists(Path.Combine(myFile, "ICSharpCode.SharpZipLib.dll"), appDataDir);
+                        CopyIfNotExists(Path.Combine(myDir, Path.GetFileName(myPath) + ".config"), appDataDir);
+                        CopyIfNotExists(Path.Combine(myDir, "BouncyCastle.Crypto.dll"), appDataDir);
+                        CopyIfNotExists(Path.Combine(myDir, "ICSharpCode.SharpZipLib.dll"), appDataDir);
                     }
 
                     // pass on to the user
@@ -544,7 +542,7 @@ namespace Updater
                         {
                             var opts = a.Split(new char[] { '=' }, 2);
                             // As above, everything after the first '=' is kept.
-                            ms_originalFilename = opts[1].Substring(0, opts[1].Length);
+                            ms_originalFilename = opts[1];
                             Trace.Write("found --YYOriginalFilename={0}",ms_originalFilename);
                         }
                     }
@@ -705,9 +703,9 @@ namespace Updater
                 System.Threading.Thread.Sleep(1000);
 
                 var myPath = Application.ExecutablePath;
-                var myFile = Path.GetDirectoryName(myPath);
+                var myDir = Path.GetDirectoryName(myPath);
 
-                string manifestFile = Path.Combine(myFile, "manifest.yymanifest");
+                string manifestFile = Path.Combine(myDir, "manifest.yymanifest");
                 File.Delete(manifestFile);
             }
 
@@ -1085,18 +1083,18 @@ namespace Updater
         /// </summary>
         private static void CopyIfNotExists(String _source, String _destDir)
         {
-            var destwindowsdll = Path.Combine(_destDir, Path.GetFileName(_source));
-            if ((!File.Exists(destwindowsdll)) || DateTime.Compare(File.GetLastWriteTimeUtc(_source), File.GetLastWriteTimeUtc(destwindowsdll)) > 0)
+            var destFile = Path.Combine(_destDir, Path.GetFileName(_source));
+            if ((!File.Exists(destFile)) || DateTime.Compare(File.GetLastWriteTimeUtc(_source), File.GetLastWriteTimeUtc(destFile)) > 0)
             {
-                if (!File.Exists(destwindowsdll))
+                if (!File.Exists(destFile))
                 {
-                    Trace.Write("Executable does not exist in {0}", destwindowsdll);
+                    Trace.Write("Executable does not exist in {0}", destFile);
                 }
                 else
                 {
-                    Trace.Write("This executable \"{0}\" is newer than \"{1}\"", _source, destwindowsdll);
+                    Trace.Write("This executable \"{0}\" is newer than \"{1}\"", _source, destFile);
                 }
-                SparkleUpdate.CopyFile(_source, destwindowsdll);
+                SparkleUpdate.CopyFile(_source, destFile);
             }
 
         }
