@@ -98,17 +98,16 @@ namespace Updater
             {
                 Interlocked.Increment(ref nNumProcesses);
 
-                void bg(object oo) {
-                    var o = (List<int>)oo;
-                    foreach(var i in o)
+                void RunQueue(object state) {
+                    var queue = (List<int>)state;
+                    foreach(var i in queue)
                     {
                         results[i] = _delegate(_list[i]);
                     }
 
                     Interlocked.Decrement(ref nNumProcesses);
-                };
-                WaitCallback cb = new WaitCallback(bg);
-                ThreadPool.QueueUserWorkItem(cb, l);
+                }
+                ThreadPool.QueueUserWorkItem(RunQueue, l);
             }
 
             while(nNumProcesses != 0)
@@ -210,14 +209,14 @@ namespace Updater
                             using (var stream = response.GetResponseStream()) 
                             {
                                 var buffer = new byte[16384];
-                                int numberOfBytesRead = stream.Read(buffer, 0, 16384);
+                                int numberOfBytesRead = stream.Read(buffer, 0, buffer.Length);
 
                                 while (numberOfBytesRead > 0)
                                 {
                                     installerStream.Write(buffer, 0, numberOfBytesRead);
                                     // other modules download on other threads
                                     Interlocked.Add(ref totalRead, numberOfBytesRead);
-                                    numberOfBytesRead = stream.Read(buffer, 0, 16384);
+                                    numberOfBytesRead = stream.Read(buffer, 0, buffer.Length);
 
                                     int percentage = (int)((float)(totalRead * 100) / (float)totalSize);
                                     if (percentage > 100)
@@ -340,15 +339,15 @@ namespace Updater
 
                     // do the actual signing check against the entire download
                     var sig = SignerUtilities.GetSigner("SHA1withDSA");
-                    string xxx = System.Text.Encoding.ASCII.GetString(Properties.Resources.dsa_pub).Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----","").Replace("\n","");
-                    var sigPubKey = Convert.FromBase64String(xxx);
+                    string publicKeyBase64 = System.Text.Encoding.ASCII.GetString(Properties.Resources.dsa_pub).Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----","").Replace("\n","");
+                    var sigPubKey = Convert.FromBase64String(publicKeyBase64);
                     AsymmetricKeyParameter publicKey = PublicKeyFactory.CreateKey(sigPubKey);
                     var keyParameter = publicKey as DsaKeyParameters;
                     var sigToVerify = Convert.FromBase64String(kvp.Key.EnclosureSignature);
                     sig.Init(false, keyParameter);
                     sig.BlockUpdate(digest, 0, digest.Length);
-                    var recoveredDigest = sig.VerifySignature(sigToVerify);
-                    fOk = fOk && recoveredDigest;
+                    var verified = sig.VerifySignature(sigToVerify);
+                    fOk = fOk && verified;
 
                     if (fOk == false)
                     {
@@ -357,7 +356,7 @@ namespace Updater
                         installerStream.Seek(0, System.IO.SeekOrigin.Begin);
 
                         var bytes = new byte[1024];
-                        installerStream.Read(bytes, 0, 1024);
+                        installerStream.Read(bytes, 0, bytes.Length);
                         int bytesPerLine = 16;
                         int i = 0;
                         for (i = 0; i < (bytes.Length / bytesPerLine) * bytesPerLine; i += bytesPerLine)
@@ -414,9 +413,9 @@ namespace Updater
             foreach (var kvp in _files)
             {
                 var fileEntry = kvp.Key;
-                var stuff = kvp.Value;
+                var downloadStream = kvp.Value;
 
-                if (stuff != null)
+                if (downloadStream != null)
                 {
                     string original = fileEntry.EnclosureUri.OriginalString;
                     string fName = string.Empty;
@@ -439,39 +438,39 @@ namespace Updater
                         continue;
                     }
                     
-                    bool fTrying = false;
+                    bool fDone = false;
                     int iRetry = 0;
 
-                    while (!fTrying)
+                    while (!fDone)
                     {
                         try
                         {
                             byte[] inbuffer = new byte[2048];
                             // each try writes the whole file again
-                            stuff.Position = 0;
+                            downloadStream.Position = 0;
 
                             using (var outfile = File.Open(targetPath, FileMode.Create, FileAccess.ReadWrite))
                             {
                                 int bytesRead;
-                                while ((bytesRead = stuff.Read(inbuffer, 0, inbuffer.Length)) > 0)
+                                while ((bytesRead = downloadStream.Read(inbuffer, 0, inbuffer.Length)) > 0)
                                 {
                                     outfile.Write(inbuffer, 0, bytesRead);
                                 }
                             }
                             
-                            fTrying = true;
+                            fDone = true;
 
                             receipt.AddElement(fileEntry.Title, Path.GetFileNameWithoutExtension(fName), Path.GetExtension(fName));
                         }
                         catch (Exception ex)
                         {
-                            Trace.Write("Caught Exception while InstallFileEntry {1},{2} - {0}", ex.ToString(), fileEntry, stuff);
+                            Trace.Write("Caught Exception while InstallFileEntry {1},{2} - {0}", ex.ToString(), fileEntry, downloadStream);
                             iRetry++;
                             if (iRetry >= 5)
                             {
                                 // left out of the receipt, so nothing applies the file
                                 Trace.Write("Too many errors - bailing - {0}", targetPath);
-                                fTrying = true;
+                                fDone = true;
                             }
                             else
                             {
