@@ -15,11 +15,11 @@ namespace Updater
         {
             Entries = new List<SparkleFileEntry>();
 
-            XmlReader rr = XmlReader.Create(_strm);
+            XmlReader reader = XmlReader.Create(_strm);
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.XmlResolver = null;
 
-            xmldoc.Load(rr);
+            xmldoc.Load(reader);
 
             // get the namespace (this may stop working if the server uses another namespace?)
             XmlNamespaceManager nspaceMgr = new XmlNamespaceManager(xmldoc.NameTable);
