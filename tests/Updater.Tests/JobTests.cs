@@ -8,14 +8,14 @@ using Xunit;
 namespace Updater.Tests
 {
     /// <summary>
-    /// One test a job, as the program runs it.
+    /// What the program does, each run as a user runs it.
     /// </summary>
     public class JobTests
     {
         const string PubDate = "Sat, 19 Dec 2026 00:00:00 +0000";
 
         [Fact]
-        public void Job1_StartFromInstallFolderAppliesStagedZipAndStartsPerUserCopy()
+        public void StartFromInstallFolderAppliesStagedZipAndStartsPerUserCopy()
         {
             using (var home = new TempHome())
             {
@@ -43,7 +43,7 @@ namespace Updater.Tests
         [InlineData("nothing staged", true)]
         [InlineData("no install key", true)]
         [InlineData("a file became a folder", false)]
-        public void Job1_StartFromInstallFolderStartsThePerUserCopyUnlessTheUpgradeFails(string layout, bool starts)
+        public void StartFromInstallFolderStartsThePerUserCopyUnlessTheUpgradeFails(string layout, bool starts)
         {
             using (var home = new TempHome())
             {
@@ -74,7 +74,7 @@ namespace Updater.Tests
         [InlineData("signed")]
         [InlineData("changed")]
         [InlineData("unwritable")]
-        public void Job2_CheckForUpdatesStagesOnlyASignedRelease(string release)
+        public void CheckForUpdatesStagesOnlyASignedRelease(string release)
         {
             using (var home = new TempHome())
             using (var server = new FeedServer())
@@ -116,7 +116,7 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void Job3_ResolveMissingModuleAsksOnlyForNamedModulesAndA401DropsTheLicense()
+        public void ResolveMissingModuleAsksOnlyForNamedModulesAndA401DropsTheLicense()
         {
             using (var home = new TempHome())
             using (var server = new FeedServer())
@@ -148,7 +148,7 @@ namespace Updater.Tests
         [Theory]
         [InlineData("game.txt", true)]
         [InlineData("missing.txt", false)]
-        public void Job4_StagedDeltaExpandsAgainstInstalledFilesOrDeletesTheManifest(string file, bool applies)
+        public void StagedDeltaExpandsAgainstInstalledFilesOrDeletesTheManifest(string file, bool applies)
         {
             using (var home = new TempHome())
             {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Updater.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on.
+    /// The rules that those runs rest on.
     /// </summary>
     public class RuleTests
     {
