@@ -30,9 +30,9 @@ namespace Updater
             {
                 byte[] fileData = m_wc.DownloadData(new Uri(_urlforUpdate));
 
-                MemoryStream installerStream = new MemoryStream(fileData);
+                MemoryStream feedStream = new MemoryStream(fileData);
 
-                return new SparkleFile(installerStream);
+                return new SparkleFile(feedStream);
             }
             catch (WebException ex)
             {
@@ -398,7 +398,6 @@ namespace Updater
         public void InstallFileEntry(SparkleUpdate _update, SparkleFileEntry _fileEntry, List<KeyValuePair<SparkleFileEntry, Stream>> _files)
         {
             string appname = System.Windows.Forms.Application.ExecutablePath;
-            string appPath = Path.GetDirectoryName  (appname);
             string localAppData = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string UpdateFolder = Path.Combine(localAppData, Path.GetFileNameWithoutExtension(appname));
             string UpgradePath = Path.Combine(UpdateFolder, @"UpgradeZip");
